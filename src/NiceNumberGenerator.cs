@@ -220,4 +220,24 @@ namespace NumCube
             return true;
         }
     }
+
+    internal static partial class NiceNumberEngine
+    {
+        /// <summary>The 附加条件 of the dialog; each is skipped while it is unset.</summary>
+        private static bool PassConstraints(string phone, LuckyNumberOptions options)
+        {
+            if (!string.IsNullOrEmpty(options.ContainsText) && Scope(phone, options.ContainsScope).IndexOf(options.ContainsText, StringComparison.Ordinal) < 0) return false;
+            string excluded = Scope(phone, options.ExcludedScope);
+            foreach (char digit in options.ExcludedDigits)
+                if (excluded.IndexOf(digit) >= 0) return false;
+            if (options.RequiredDigitCount > 0)
+            {
+                int count = 0;
+                foreach (char c in Scope(phone, options.RequiredScope)) if (c == options.RequiredDigit) count++;
+                if (count < options.RequiredDigitCount) return false;
+            }
+            // 后四位须含 6 / 8 / 9
+            return !options.RequireLuckyDigit || Scope(phone, NiceScope.Tail4).IndexOfAny(new[] { '6', '8', '9' }) >= 0;
+        }
+    }
 }

@@ -433,7 +433,7 @@ internal static class DialogKit
         return new GlassFlow { Dock = DockStyle.Fill, WrapContents = false, Margin = new Padding(0), Padding = new Padding(0), BackColor = Color.Transparent };
     }
 
-    public static CardPanel Card(string title, string hint)
+    public static CardPanel Card(string title, string hint = null)
     {
         return new CardPanel { Title = title, Hint = hint ?? "", Dock = DockStyle.Fill, Margin = new Padding(0, 0, S(10), 8) };
     }
@@ -444,7 +444,7 @@ internal static class DialogKit
         return new CardPanel { HeaderVisible = false, Dock = DockStyle.Fill, Margin = new Padding(0, 0, 0, 8) };
     }
 
-    public static SoftButton Button(string text, SoftButtonKind kind)
+    public static SoftButton Button(string text, SoftButtonKind kind = SoftButtonKind.Normal)
     {
         // AutoSize=true 关键：DPI 放大文字后按钮随文字变宽，不会把“覆盖已有 Excel”这种字挤得显示不全
         return new SoftButton { Text = text, Kind = kind, AutoSize = true, MinimumSize = new Size(0, S(32)), Height = S(32),
@@ -463,7 +463,7 @@ internal static class DialogKit
             Font = bold ? Theme.UiBold(9.5f) : Theme.Ui(9.5f), Margin = new Padding(0, S(8), S(12), 0) };
     }
 
-    public static Label Line(string text, Color color, ContentAlignment align)
+    public static Label Line(string text, Color color, ContentAlignment align = ContentAlignment.MiddleLeft)
     {
         return new Label { Text = text, Dock = DockStyle.Fill, TextAlign = align, BackColor = Color.Transparent, ForeColor = color,
             Font = Theme.Ui(9.5f), AutoEllipsis = true, Margin = new Padding(0) };

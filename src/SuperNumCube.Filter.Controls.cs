@@ -122,7 +122,7 @@ namespace NumCube
         private bool hover;
         public event EventHandler CheckedChanged;
 
-        public ChipCheck(string text, bool value)
+        public ChipCheck(string text, bool value = false)
         {
             SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.Selectable, true);
             Font = Theme.UiBold(9.5f);

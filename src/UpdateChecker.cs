@@ -38,7 +38,10 @@ namespace NumCube
                 {
                     client.Encoding = Encoding.UTF8;
                     client.Headers[HttpRequestHeader.UserAgent] = "SuperNumCube/" + CurrentVersion;
-                    string json = client.DownloadString(ManifestUrl);
+                    // NUMCUBE_UPDATE_URL points the check at another server, as NUMCUBE_UI_SCALE
+                    // overrides the scale.
+                    string url = Environment.GetEnvironmentVariable("NUMCUBE_UPDATE_URL");
+                    string json = client.DownloadString(string.IsNullOrEmpty(url) ? ManifestUrl : url);
                     JavaScriptSerializer ser = new JavaScriptSerializer();
                     e.Result = ser.Deserialize<UpdateManifest>(json);
                 }
