@@ -369,7 +369,7 @@ namespace NumCube
             if (!ExportAccess.Ensure(this, numbers.Count)) return;
             int size = FilterDialogs.ShowInteger(this, "导出号码", "每个文件的号码数量", Settings.BatchSize, 100, 10000000);
             string folder = size > 0 ? ChooseFolder() : null;
-            if (folder != null) await Export(folder, numbers, list => SplitBatches(list, size));
+            if (folder != null) await ExportAndTell(folder, numbers, list => SplitBatches(list, size));
         }
 
         private async Task ExportAreas()
@@ -378,7 +378,7 @@ namespace NumCube
             if (!ExportAccess.Ensure(this, numbers.Count)) return;
             int unit = FilterDialogs.ShowAreaUnit(this);
             string folder = unit > 0 ? ChooseFolder() : null;
-            if (folder != null) await Export(folder, numbers, list => SplitByArea(list, Database, unit));
+            if (folder != null) await ExportAndTell(folder, numbers, list => SplitByArea(list, Database, unit));
         }
 
         internal async Task ExploreSegments(PhoneGrid grid, PhoneGrid other, string sourceName, string moveText)
@@ -394,7 +394,7 @@ namespace NumCube
             List<string> numbers = choice.Filter(grid.GetItems());
             if (!ExportAccess.Ensure(this, numbers.Count)) return;
             string folder = ChooseFolder();
-            if (folder != null) await Export(folder, numbers, list => SplitBySegment(list, choice));
+            if (folder != null) await ExportAndTell(folder, numbers, list => SplitBySegment(list, choice));
         }
 
         /// <summary>
@@ -427,8 +427,13 @@ namespace NumCube
             if (written == null) return null;
             Progress.StatusText = "导出完成：" + written.Value.ToString("N0") + " 个号码，保存在 " + output;
             AppLog.Info(Progress.StatusText);
-            MessageBox.Show(this, "已导出 " + written.Value.ToString("N0") + " 个号码到：\n" + output, "导出完成", MessageBoxButtons.OK, MessageBoxIcon.Information);
             return output;
+        }
+
+        private async Task ExportAndTell(string folder, List<string> numbers, Func<List<string>, Dictionary<string, List<string>>> split)
+        {
+            if (await Export(folder, numbers, split) != null)
+                MessageBox.Show(this, Progress.StatusText, "导出完成", MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
 
         internal static Dictionary<string, List<string>> SplitBatches(List<string> numbers, int size)
@@ -519,7 +524,10 @@ namespace NumCube
             CardPanel input = DialogKit.Card("输入号码", "可直接粘贴任意文本");
             SoftButton query = DialogKit.Button("查询", SoftButtonKind.Primary);
             query.Margin = new Padding(0);
-            query.Click += delegate { Lookup(); };
+            query.Click += delegate
+            {
+                if (!Lookup()) MessageBox.Show(this, "没有识别到手机号码，请输入或粘贴 11 位手机号码。", "号码查询", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            };
             input.AddHeaderControls(query);
             input.Controls.Add(LookupInput);
 
@@ -542,7 +550,8 @@ namespace NumCube
             return root;
         }
 
-        internal void Lookup()
+        /// <summary>False when the text holds no mobile number.</summary>
+        internal bool Lookup()
         {
             List<string> numbers = PhoneText.Extract(LookupInput.Text);
             LookupList.BeginUpdate();
@@ -568,8 +577,7 @@ namespace NumCube
             Share.SetCounts(counts);
             ShareCaption.Text = numbers.Count == 0 ? "" : string.Format("共 {0:N0} 个号码 · 中国移动 {1:N0} · 中国联通 {2:N0} · 中国电信 {3:N0} · 其他 {4:N0}",
                 numbers.Count, counts[0], counts[1], counts[2], counts[3]);
-            if (numbers.Count == 0)
-                MessageBox.Show(this, "没有识别到手机号码，请输入或粘贴 11 位手机号码。", "号码查询", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            return numbers.Count > 0;
         }
     }
 }
