@@ -287,8 +287,8 @@ namespace NumCube
         {
             GlassTable root = DialogKit.Table(1, 3);
             root.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
-            root.RowStyles.Add(new RowStyle(SizeType.Absolute, DialogKit.S(150)));
-            root.RowStyles.Add(new RowStyle(SizeType.Absolute, DialogKit.S(150)));
+            root.RowStyles.Add(new RowStyle(SizeType.Absolute, DialogKit.S(112)));
+            root.RowStyles.Add(new RowStyle(SizeType.Absolute, DialogKit.S(112)));
             root.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
 
             CardPanel input = DialogKit.Card("导入与对比", "识别 TXT / CSV / 日志文件中的手机号码");

@@ -24,7 +24,7 @@ namespace NumCube
             root.RowStyles.Add(new RowStyle(SizeType.AutoSize));
             root.Controls.Add(new Label { Text = string.IsNullOrEmpty(manifest.title) ? "发现新版本" : manifest.title, AutoSize = true, Font = Theme.UiBold(15f), Margin = new Padding(0, 0, 0, 10) });
             root.Controls.Add(new Label { Text = "当前版本：" + currentVersion + "\u3000最新版本：" + manifest.latestVersion + (string.IsNullOrEmpty(manifest.publishDate) ? "" : "\u3000发布日期：" + manifest.publishDate), AutoSize = true, ForeColor = Theme.Text2, Margin = new Padding(0, 0, 0, 10) });
-            root.Controls.Add(new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Dock = DockStyle.Fill, BackColor = Theme.Surface,
+            root.Controls.Add(new TextBox { Multiline = true, ReadOnly = true, TabStop = false, ScrollBars = ScrollBars.Vertical, Dock = DockStyle.Fill, BackColor = Theme.Surface,
                 Text = string.Join("\r\n", manifest.description ?? new string[0]) });
             var buttons = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true, FlowDirection = FlowDirection.RightToLeft, Margin = new Padding(0, 12, 0, 0) };
             SoftButton download = DialogKit.Button("立即下载", SoftButtonKind.Primary);
