@@ -212,7 +212,6 @@ namespace NumCube
             Original.SelectWhere(match);
             List<string> moved = Original.TakeSelected();
             Append(Target, moved);
-            Progress.Marquee = false;
             Progress.StatusText = "已移动 " + moved.Count.ToString("N0") + " 个号码到目标号码";
         }
 

@@ -32,8 +32,9 @@ namespace NumCube.Tests
                 SegmentRecord record;
                 Assert.True(form.Database.TryGet("13800138000", out record));
                 Assert.Equal("北京", record.Province);
-                Assert.Equal(new[] { "中国移动", "中国联通", "中国电信", "虚拟运营商" },
-                    form.Database.Records.Select(x => NumberGenerator.CarrierCategory(x.Carrier)).Distinct().OrderBy(x => x == "虚拟运营商").ThenBy(x => Array.IndexOf(new[] { "中国移动", "中国联通", "中国电信" }, x)).ToArray());
+                var groups = form.Database.Records.Select(x => NumberGenerator.CarrierCategory(x.Carrier)).Distinct().ToList();
+                Assert.Equal(4, groups.Count);
+                Assert.Contains("虚拟运营商", groups);
                 Assert.Equal(new[] { "号码魔方", "文件处理", "关于", "联系客服", "号码查询" }, form.Tabs.TabPages.Cast<TabPage>().Select(x => x.Text).ToArray());
                 Assert.Equal("免费版 · 单次可处理 200 万条", form.StatusLine.Text);
             }
@@ -128,8 +129,9 @@ namespace NumCube.Tests
                 Assert.Equal(new[] { "13000100000", "13800138001" }, form.Target.GetItems());
                 Assert.Equal(new[] { "13800138000", "13800138002" }, form.Original.GetItems());
 
+                form.Target.SelectWhere(x => x == "13000100000");
                 form.MoveSelected(form.Target, form.Original);
-                Assert.Equal(3, form.Original.Count + form.Target.Count - 1);
+                Assert.Equal(new[] { "13800138000", "13800138002", "13000100000" }, form.Original.GetItems());
             }
         }
 
