@@ -209,10 +209,9 @@ namespace NumCube
         /// <summary>筛选：原始号码中符合条件的号码移到目标号码。</summary>
         internal void MoveMatches(Predicate<string> match)
         {
-            Original.SelectWhere(match);
-            List<string> moved = Original.TakeSelected();
-            Append(Target, moved);
-            Progress.StatusText = "已移动 " + moved.Count.ToString("N0") + " 个号码到目标号码";
+            int count = Original.SelectWhere(match);
+            MoveSelected(Original, Target);
+            Progress.StatusText = "已移动 " + count.ToString("N0") + " 个号码到目标号码";
         }
 
         internal async Task GenerateNumbers(NumberGenerationOptions options)
