@@ -178,7 +178,8 @@ namespace NumCube
             SoftButton segments = DialogKit.Button("按号段查看");
             segments.Click += async delegate { await ExploreSegments(grid, other, title, moveText); };
             SoftButton sort = DialogKit.Button("排序");
-            sort.Click += delegate { sort.Text = "排序 · " + grid.ToggleSort(); card.Invalidate(); };
+            // The longer text widens the button; AddHeaderControls with no controls places the header again.
+            sort.Click += delegate { sort.Text = "排序 · " + grid.ToggleSort(); card.AddHeaderControls(); card.Invalidate(); };
             SoftButton clear = DialogKit.Button("清空");
             clear.Click += delegate { grid.ClearItems(); };
             foreach (SoftButton button in new[] { segments, sort, clear }) button.Margin = new Padding(0);

@@ -105,9 +105,14 @@ namespace NumCube.Tests
                 Press(form.Original, Keys.Delete);
                 Assert.Equal(new[] { "13800138001", "13800138000" }, form.Original.GetItems());
 
-                Assert.Equal("升序", form.Original.ToggleSort());
+                // The header buttons, left to right: 按号段查看, 排序, 清空.
+                var buttons = form.Original.Parent.Controls.OfType<SoftButton>().ToList();
+                Click(buttons[1]);
                 Assert.Equal(new[] { "13800138000", "13800138001" }, form.Original.GetItems());
-                form.Original.ClearItems();
+                Click(buttons[1]);
+                Assert.Equal("排序 · 降序", buttons[1].Text);
+                Assert.True(buttons[0].Right < buttons[1].Left && buttons[1].Right < buttons[2].Left);
+                Click(buttons[2]);
                 Assert.Equal(0, form.Original.Count);
             }
         }
@@ -115,6 +120,11 @@ namespace NumCube.Tests
         private static void Press(PhoneGrid grid, Keys keys)
         {
             typeof(PhoneGrid).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(grid, new object[] { new KeyEventArgs(keys) });
+        }
+
+        private static void Click(SoftButton button)
+        {
+            typeof(Button).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(button, new object[] { EventArgs.Empty });
         }
 
         [Fact]
