@@ -775,6 +775,8 @@ namespace NumCube
 
                 f.Controls.AddRange(new Control[] { inputs, tabs, status, progress, close });
                 f.CancelButton = close;
+                // The title bar's close is refused the same way while a worker runs.
+                f.FormClosing += (sender, e) => { if (operation != null && operation.IsBusy) e.Cancel = true; };
                 f.ShowDialog(owner);
             }
         }

@@ -109,7 +109,12 @@ namespace NumCube
                 }
 
                 int end;
-                if (!TryReadPhoneLike(text, cursor, buffer, out end)) continue;
+                if (!TryReadPhoneLike(text, cursor, buffer, out end))
+                {
+                    // A plain 11-digit run that starts with 86 is still a candidate.
+                    if (!rawFormat || !TryReadPhoneLike(text, i, buffer, out end)) continue;
+                    rawFormat = false;
+                }
 
                 string phone = new string(buffer);
                 bool valid = PhoneRules.IsMobile(phone);

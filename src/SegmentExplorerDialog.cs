@@ -346,8 +346,8 @@ namespace NumCube
                     if (e.Error != null)
                     {
                         AppLog.Error("号段统计失败", e.Error);
-                        summary.Text = "号段统计失败：" + e.Error.Message;
                         updateSummary();
+                        summary.Text = "号段统计失败：" + e.Error.Message;
                         return;
                     }
                     if (e.Cancelled) { updateSummary(); return; }

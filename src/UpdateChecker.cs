@@ -93,8 +93,10 @@ namespace NumCube
         {
             Version a, b;
             // The result is false if either string fails to parse. Version comparison is numeric,
-            // so 1.10.0 counts as newer than 1.9.0.
-            return Version.TryParse(latest, out a) && Version.TryParse(current, out b) && a > b;
+            // so 1.10.0 counts as newer than 1.9.0. A missing build or revision (-1) counts as 0,
+            // so 1.4.2.0 is not newer than 1.4.2.
+            return Version.TryParse(latest, out a) && Version.TryParse(current, out b) &&
+                new Version(a.Major, a.Minor, Math.Max(0, a.Build), Math.Max(0, a.Revision)) > new Version(b.Major, b.Minor, Math.Max(0, b.Build), Math.Max(0, b.Revision));
         }
 
         private static bool IsValid(UpdateManifest manifest)

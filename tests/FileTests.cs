@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Windows.Forms;
 using Xunit;
 
 namespace NumCube.Tests
@@ -48,6 +49,35 @@ namespace NumCube.Tests
             Assert.Equal(new[] { "13000100001" }, result.Intersection);
             Assert.Equal(new[] { "13800138000", "13800138001" }, result.PrimaryOnly);
             Assert.Equal(new[] { "13300100002" }, result.SecondaryOnly);
+
+            // The window compares the same files and shows the result, since closing it from its
+            // title bar while the compare runs is refused.
+            string tab = null;
+            var timer = new Timer { Interval = 20 };
+            timer.Tick += delegate
+            {
+                Form f = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Text.StartsWith("文件处理 · 一键对比去重"));
+                if (f == null) { timer.Stop(); return; }
+                var controls = All(f).ToList();
+                Button close = controls.OfType<Button>().Single(x => x.Text == "关闭");
+                if (tab == null)
+                {
+                    var paths = controls.OfType<TextBox>().ToList();
+                    paths[0].Text = a; paths[1].Text = b; tab = "";
+                    controls.OfType<Button>().Single(x => x.Text == "开始对比去重").PerformClick();
+                    f.Close();
+                }
+                else if (close.Enabled) { tab = controls.OfType<TabPage>().First().Text; timer.Stop(); close.PerformClick(); }
+            };
+            timer.Start();
+            FilterDialogs.ShowFileComparison(form, form.Database);
+            timer.Dispose();
+            Assert.Equal("交集号码（1）", tab);
+        }
+
+        private static IEnumerable<Control> All(Control parent)
+        {
+            return parent.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x)));
         }
 
         [Fact]
