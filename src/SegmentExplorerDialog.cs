@@ -471,9 +471,9 @@ namespace NumCube
                 f.DialogResult = DialogResult.OK;
                 f.Close();
             };
-            exportSeparate.Click += delegate { finish(1); };
-            exportMerged.Click += delegate { finish(2); };
-            move.Click += delegate { finish(3); };
+            exportSeparate.Click += delegate { finish(SegmentExportChoice.SeparateFiles); };
+            exportMerged.Click += delegate { finish(SegmentExportChoice.MergedFile); };
+            move.Click += delegate { finish(SegmentExportChoice.MoveToOther); };
             cancel.Click += delegate { f.DialogResult = DialogResult.Cancel; f.Close(); };
             f.CancelButton = cancel;
             f.FormClosing += delegate
