@@ -280,18 +280,16 @@ namespace NumCube
             using (SolidBrush muted = new SolidBrush(Theme.TextMuted))
             using (Font captionFont = Theme.Ui(8.5f))
             {
-                Font normal = Font;
-                Font caption = captionFont;
                 for (int index = first; index <= last; index++)
                 {
                     Row item = rows[index];
                     int y = 1 + index * row - top;
-                    bool wasCity = item.City != null;
+                    bool isCity = item.City != null;
                     if (index == hoverRow) g.FillRectangle(tint, 1, y, w - 2, row);
-                    else if (wasCity) g.FillRectangle(soft, 1, y, w - 2, row);
+                    else if (isCity) g.FillRectangle(soft, 1, y, w - 2, row);
                     g.DrawLine(divider, 1, y + row - 1, w - 2, y + row - 1);
                     int left = DialogKit.S(12);
-                    if (!wasCity)
+                    if (!isCity)
                     {
                         // Must match Rebuild's rule, so the arrow points down whenever cities are
                         // shown.
@@ -306,7 +304,7 @@ namespace NumCube
                     else left = DialogKit.S(48);
                     int mark = DialogKit.S(15);
                     int state;
-                    if (wasCity) state = selected.Contains(item.City.Key) ? 1 : 0;
+                    if (isCity) state = selected.Contains(item.City.Key) ? 1 : 0;
                     else
                     {
                         int chosen = item.Province.Cities.Count(c => selected.Contains(c.Key));
@@ -316,12 +314,12 @@ namespace NumCube
                     }
                     DrawCheck(g, new RectangleF(left, y + (row - mark) / 2f, mark, mark), state);
                     left += mark + DialogKit.S(10);
-                    string stock = (wasCity ? item.City.Count : item.Province.Total).ToString("N0");
-                    int stockWidth = TextRenderer.MeasureText(g, stock, caption, new Size(int.MaxValue, row), TextFormatFlags.SingleLine | TextFormatFlags.NoPadding).Width;
+                    string stock = (isCity ? item.City.Count : item.Province.Total).ToString("N0");
+                    int stockWidth = TextRenderer.MeasureText(g, stock, captionFont, new Size(int.MaxValue, row), TextFormatFlags.SingleLine | TextFormatFlags.NoPadding).Width;
                     // The stock count is right-aligned first so the name can be cut short before
                     // it.
-                    TextRenderer.DrawText(g, stock, caption, new Rectangle(w - stockWidth - DialogKit.S(12), y, stockWidth + 2, row), Theme.TextMuted, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.PreserveGraphicsClipping | TextFormatFlags.NoPadding);
-                    TextRenderer.DrawText(g, wasCity ? item.City.Name : item.Province.Name, normal, new Rectangle(left, y, Math.Max(10, w - stockWidth - left - DialogKit.S(22)), row), Theme.Text, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.PreserveGraphicsClipping | TextFormatFlags.NoPadding);
+                    TextRenderer.DrawText(g, stock, captionFont, new Rectangle(w - stockWidth - DialogKit.S(12), y, stockWidth + 2, row), Theme.TextMuted, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.PreserveGraphicsClipping | TextFormatFlags.NoPadding);
+                    TextRenderer.DrawText(g, isCity ? item.City.Name : item.Province.Name, Font, new Rectangle(left, y, Math.Max(10, w - stockWidth - left - DialogKit.S(22)), row), Theme.Text, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.PreserveGraphicsClipping | TextFormatFlags.NoPadding);
                 }
             }
             g.ResetClip();

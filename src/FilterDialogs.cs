@@ -75,7 +75,7 @@ namespace NumCube
                 CheckBox contains = new CheckBox { Text = "包含特定数字串", Location = new Point(20, 22), AutoSize = true }; TextBox containsText = new TextBox { Location = new Point(205, 18), Width = 170, MaxLength = 11 };
                 CheckBox sequence = new CheckBox { Text = "至少包含连续号码长度", Location = new Point(20, 62), AutoSize = true }; NumericUpDown seqN = new NumericUpDown { Location = new Point(245, 58), Width = 70, Minimum = 2, Maximum = 11, Value = 3 };
                 CheckBox digitCount = new CheckBox { Text = "至少包含某数字", Location = new Point(20, 102), AutoSize = true }; ComboBox digit = new ComboBox { Location = new Point(185, 98), Width = 55, DropDownStyle = ComboBoxStyle.DropDownList };
-                digit.Items.AddRange(Enumerable.Range(0, 10).Select(x => (object)x.ToString()).ToArray()); digit.SelectedIndex = 8;
+                digit.Items.AddRange(Enumerable.Range(0, 10).Select(x => x.ToString()).ToArray()); digit.SelectedIndex = 8;
                 NumericUpDown countN = new NumericUpDown { Location = new Point(280, 98), Width = 65, Minimum = 2, Maximum = 11, Value = 3 }; Label countL = new Label { Text = "至少出现次数", Location = new Point(355, 102), AutoSize = true };
                 panel.Controls.AddRange(new Control[] { contains, containsText, sequence, seqN, digitCount, digit, countN, countL });
                 string[] names = { "末尾三位为 AAA", "末尾四位为 AAAA", "末尾五位为 AAAAA", "末尾六位为 AAAAAA", "末尾四位为 AABB", "末尾四位为 ABAB", "末尾四位为 ABCD", "末尾五位为 ABCDE", "末尾六位为 ABCDEF", "末尾七位为 ABCDEFG" };
@@ -851,7 +851,7 @@ namespace NumCube
                 Font = UiFont,
                 AutoScaleMode = AutoScaleMode.Dpi,
                 BackColor = Theme.Window, ForeColor = Theme.Text,
-                Icon = Icon.ExtractAssociatedIcon(System.Windows.Forms.Application.ExecutablePath)
+                Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath)
             };
             Theme.PrepareDialog(f, true);
             return f;

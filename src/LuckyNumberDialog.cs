@@ -180,7 +180,7 @@ namespace NumCube
                 summaryBox.RowStyles.Add(new RowStyle(SizeType.Percent, 54f));
                 summaryBox.RowStyles.Add(new RowStyle(SizeType.Percent, 46f));
 
-                Label summary = DialogKit.Line("", Theme.Text, System.Drawing.ContentAlignment.BottomLeft);
+                Label summary = DialogKit.Line("", Theme.Text, ContentAlignment.BottomLeft);
                 summary.Font = Theme.UiBold(10.5f);
                 Label match = DialogKit.Line("", Theme.TextMuted);
                 summaryBox.Controls.Add(summary, 0, 0);

@@ -195,9 +195,6 @@ internal sealed class AspectFillPictureBox : PictureBox {
 internal sealed class BrandedTabControl : TabControl {
     public event EventHandler SiteClicked;
 
-    private static readonly Color Accent = Theme.Accent;
-    private static readonly Color TextColor = Theme.Text;
-
     /// <summary>
     /// -1 means no tab is hovered.
     /// </summary>
@@ -300,7 +297,7 @@ internal sealed class BrandedTabControl : TabControl {
                 return; // Not enough room; skip rather than overlap the tabs.
             }
             siteBounds = new Rectangle(x, 0, width, stripBottom);
-            Color linkColor = hoverSite ? Accent : Theme.TextMuted;
+            Color linkColor = hoverSite ? Theme.Accent : Theme.TextMuted;
             g.SmoothingMode = SmoothingMode.AntiAlias;
             int cy = stripBottom / 2;
             using (var pen = new Pen(linkColor, 1.5f)) {
@@ -402,8 +399,8 @@ internal sealed class BrandedTabControl : TabControl {
                     break;
                 default: // info
                     g.DrawEllipse(pen, r.Left + 2, r.Top + 2, 20, 20);
-                    using (var italic = new Font("Segoe UI", 12f, FontStyle.Bold, GraphicsUnit.Pixel)) {
-                        TextRenderer.DrawText(g, "i", italic, r, color,
+                    using (var glyphFont = new Font("Segoe UI", 12f, FontStyle.Bold, GraphicsUnit.Pixel)) {
+                        TextRenderer.DrawText(g, "i", glyphFont, r, color,
                             TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
                     }
                     break;

@@ -137,7 +137,7 @@ namespace NumCube
             base.OnMouseDown(e);
             // Any button takes focus. Only the left button toggles.
             Focus();
-            if (e.Button != System.Windows.Forms.MouseButtons.Left) return;
+            if (e.Button != MouseButtons.Left) return;
             int index = HitTest(e.Location);
             if (index < 0) return;
             string segment = items[index].Segment;
@@ -329,7 +329,7 @@ namespace NumCube
         protected override void OnMouseDown(MouseEventArgs e)
         {
             base.OnMouseDown(e);
-            if (e.Button != System.Windows.Forms.MouseButtons.Left) return;
+            if (e.Button != MouseButtons.Left) return;
             for (int i = 0; i < chipBounds.Count; i++)
             {
                 if (CloseBox(chipBounds[i]).Contains(e.Location))
@@ -356,7 +356,7 @@ namespace NumCube
             using (var path = Theme.RoundedRect(new RectangleF(0.5f, 0.5f, Width - 1, Height - 1), 10))
             {
                 using (var fill = new SolidBrush(Theme.SurfaceAlt)) g.FillPath(fill, path);
-                using (var pen = new Pen(System.Drawing.Color.FromArgb(238, 242, 248), 1)) g.DrawPath(pen, path);
+                using (var pen = new Pen(Color.FromArgb(238, 242, 248), 1)) g.DrawPath(pen, path);
             }
             // The empty message depends on total, not on how many chips were laid out.
             if (total == 0)
@@ -375,7 +375,7 @@ namespace NumCube
                 if (over)
                 {
                     using (var path = Theme.RoundedRect(close, 5))
-                    using (var red = new SolidBrush(Theme.Accent)) g.FillPath(red, path);
+                    using (var accent = new SolidBrush(Theme.Accent)) g.FillPath(accent, path);
                 }
                 using (var pen = new Pen(over ? Color.White : Theme.Accent, 1.5f))
                 {

@@ -705,11 +705,11 @@ namespace NumCube
             if (visible == displayRows) return;
             // This is the index of the first item in the leftmost visible column, taken before
             // displayRows changes, so the same item stays in view after the reflow.
-            int columnBefore = Math.Max(0, -AutoScrollPosition.X / Math.Max(1, cellWidth)) * displayRows;
+            int firstVisibleIndex = Math.Max(0, -AutoScrollPosition.X / Math.Max(1, cellWidth)) * displayRows;
             displayRows = visible;
             UpdateScrollArea();
             int x = Math.Max(0, Math.Min(MaxHorizontalOffset(),
-                columnBefore / displayRows * cellWidth));
+                firstVisibleIndex / displayRows * cellWidth));
             AutoScrollPosition = new Point(x, 0);
             Invalidate();
         }

@@ -89,18 +89,18 @@ namespace NumCube
                 int cursor = i;
                 // Marks candidates that came through an 86 or +86 prefix, so invalid ones can be
                 // dropped below.
-                bool rawFormat = false;
+                bool prefixed = false;
                 if (text[cursor] == '+')
                 {
                     if (cursor + 2 >= text.Length || text[cursor + 1] != '8' || text[cursor + 2] != '6') continue;
                     cursor += 3;
-                    rawFormat = true;
+                    prefixed = true;
                     if (cursor < text.Length && IsPhoneSeparator(text[cursor])) cursor++;
                 }
                 else if (text[cursor] == '8' && cursor + 1 < text.Length && text[cursor + 1] == '6')
                 {
                     cursor += 2;
-                    rawFormat = true;
+                    prefixed = true;
                     if (cursor < text.Length && IsPhoneSeparator(text[cursor])) cursor++;
                 }
                 else if (!char.IsDigit(text[cursor]))
@@ -112,15 +112,15 @@ namespace NumCube
                 if (!TryReadPhoneLike(text, cursor, buffer, out end))
                 {
                     // A plain 11-digit run that starts with 86 is still a candidate.
-                    if (!rawFormat || !TryReadPhoneLike(text, i, buffer, out end)) continue;
-                    rawFormat = false;
+                    if (!prefixed || !TryReadPhoneLike(text, i, buffer, out end)) continue;
+                    prefixed = false;
                 }
 
                 string phone = new string(buffer);
                 bool valid = PhoneRules.IsMobile(phone);
                 // 带 +86 前缀却未通过校验的串直接丢掉，不往结果里塞一个"无效"条目；
                 // 其余 11 位串全部保留并标注校验结果。
-                if (rawFormat && !valid) continue;
+                if (prefixed && !valid) continue;
                 // Index is i, not cursor, so the highlight covers the prefix and separator too;
                 // for example "+86 13800000000" gives Length 15.
                 result.Add(new Candidate { Index = i, Length = end - i, Value = phone, IsValid = valid });

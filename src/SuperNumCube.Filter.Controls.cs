@@ -27,8 +27,8 @@ namespace NumCube
             db = database;
             Root = DialogKit.Table(1, 8);
             Root.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
-            int[] fixed_heights = { DialogKit.S(26), DialogKit.S(86), DialogKit.S(28), DialogKit.S(42), DialogKit.S(34), DialogKit.S(42), DialogKit.S(42) };
-            foreach (int height in fixed_heights)
+            int[] fixedHeights = { DialogKit.S(26), DialogKit.S(86), DialogKit.S(28), DialogKit.S(42), DialogKit.S(34), DialogKit.S(42), DialogKit.S(42) };
+            foreach (int height in fixedHeights)
             {
                 Root.RowStyles.Add(new RowStyle(SizeType.Absolute, height));
             }

@@ -119,13 +119,13 @@ namespace NumCube {
         private const int BlockChars = 1024 * 1024;
         private const int LookAhead = 32;
 
-        public static System.Collections.Generic.List<string> ScanFile(string path, SegmentDatabase db,
+        public static List<string> ScanFile(string path, SegmentDatabase db,
             bool requireSegment, Func<bool> cancelled, Action<long> bytesDone, Action<long> foundAdded) {
             // Uses one thread fewer than the CPU count, so the reader keeps a core. The count is
             // between 1 and 6.
             int workers = Math.Max(1, Math.Min(6, Environment.ProcessorCount - 1));
-            System.Collections.Generic.Dictionary<int, System.Collections.Generic.List<string>> results =
-                new System.Collections.Generic.Dictionary<int, System.Collections.Generic.List<string>>();
+            Dictionary<int, List<string>> results =
+                new Dictionary<int, List<string>>();
             System.Collections.Concurrent.ConcurrentBag<char[]> pool =
                 new System.Collections.Concurrent.ConcurrentBag<char[]>();
             Exception failure = null;
@@ -146,7 +146,7 @@ namespace NumCube {
                             // Results are keyed by sequence so the output keeps file order even
                             // though workers finish out of order.
                             lock (results) results[b.Sequence] = local;
-                            if (foundAdded != null && local.Count > 0) foundAdded((long)local.Count);
+                            if (foundAdded != null && local.Count > 0) foundAdded(local.Count);
                             if (bytesDone != null && b.Bytes > 0) bytesDone(b.Bytes);
                         } catch (Exception ex) { lock (results) { if (failure == null) failure = ex; } }
                         finally { pool.Add(b.Buffer); }
@@ -204,7 +204,7 @@ namespace NumCube {
                         // Inline scans take a sequence number too, so they stay ordered among the
                         // queued blocks.
                         lock (results) results[sequence++] = local;
-                        if (foundAdded != null && local.Count > 0) foundAdded((long)local.Count);
+                        if (foundAdded != null && local.Count > 0) foundAdded(local.Count);
                         if (bytesDone != null && delta > 0) bytesDone(delta);
                         lastCommitted = Math.Max(1, Math.Min(got, lastCommitted));
                         // The carry starts one char before the resume point. The next block then
@@ -219,7 +219,7 @@ namespace NumCube {
                 } finally { queue.CompleteAdding(); try { Task.WaitAll(tasks); } catch (AggregateException) {} }
             }
             if (cancelled != null && cancelled()) throw new OperationCanceledException();
-            if (failure != null) throw new System.IO.IOException("识别文件时出错：" + failure.Message, failure);
+            if (failure != null) throw new IOException("识别文件时出错：" + failure.Message, failure);
             long total = 0; for (int i = 0; i < sequence; i++) { List<string> part; if (results.TryGetValue(i, out part)) total += part.Count; }
             // List capacity is an int, so a larger total cannot be held in one list.
             if (total > int.MaxValue) throw new InvalidOperationException("导入号码数量超过单次可容纳范围。");
@@ -227,11 +227,11 @@ namespace NumCube {
             for (int i = 0; i < sequence; i++) { List<string> part; if (results.TryGetValue(i, out part)) output.AddRange(part); }
             return output;
         }
-        private static long SafePosition(System.IO.Stream stream) {
+        private static long SafePosition(Stream stream) {
             try { return stream.Position; } catch { return 0; }
         }
         internal static int Scan(char[] text, int start, int length, int limit, SegmentDatabase db,
-            bool requireSegment, System.Collections.Generic.List<string> output) {
+            bool requireSegment, List<string> output) {
             char[] canonical = new char[11]; int i = start;
             for (; i < limit; i++) {
                 char c = text[i];
@@ -289,15 +289,15 @@ namespace NumCube {
         public int Action;
         public bool All;
         public int Length = 3;
-        public readonly System.Collections.Generic.HashSet<int> Codes = new System.Collections.Generic.HashSet<int>();
+        public readonly HashSet<int> Codes = new HashSet<int>();
         public long Count;
         public int SegmentCount;
         public bool Matches(string phone) { return All || Codes.Contains(SegmentExplorerDialog.PrefixCode(phone, Length)); }
-        public System.Collections.Generic.List<string> Filter(System.Collections.Generic.List<string> numbers) {
+        public List<string> Filter(List<string> numbers) {
             // With All set, this returns the same list instance, not a copy.
             if (All) return numbers;
             // Count sets the starting capacity and is bounded by the list size and by 0.
-            System.Collections.Generic.List<string> result = new System.Collections.Generic.List<string>((int)Math.Max(0L, Math.Min(numbers.Count, Count)));
+            List<string> result = new List<string>((int)Math.Max(0L, Math.Min(numbers.Count, Count)));
             for (int i = 0; i < numbers.Count; i++) if (Codes.Contains(SegmentExplorerDialog.PrefixCode(numbers[i], Length))) result.Add(numbers[i]);
             return result;
         }
